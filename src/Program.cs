@@ -52,6 +52,7 @@ namespace OriginGracefulExit
                                                                 RegexOptions.Singleline);
                     bool wait_for_game_exit_message = false;
                     bool initial_stats_logged = false;
+                    int post_game_exit_finish_index = 1;
 
                     while (true)
                     {
@@ -123,20 +124,30 @@ namespace OriginGracefulExit
                             {
                                 Log("Pre game launch cloud sync started at " +
                                     matchesCloudSyncStart[0].Groups[1].Value);
-                                Log("Pre game launch cloud sync finished at " +
-                                    matchesCloudSyncFinish[0].Groups[1].Value);
+                                // The pre-launch sync may have logged no finish: a first finish
+                                // that follows the second start is then the post-exit one.
+                                if (numberCloudSyncsFinished > 0 &&
+                                    matchesCloudSyncFinish[0].Index < matchesCloudSyncStart[1].Index)
+                                {
+                                    Log("Pre game launch cloud sync finished at " +
+                                        matchesCloudSyncFinish[0].Groups[1].Value);
+                                }
+                                else
+                                {
+                                    post_game_exit_finish_index = 0;
+                                }
                                 Log("Post game exit cloud sync started at " +
                                     matchesCloudSyncStart[1].Groups[1].Value);
                                 wait_for_game_exit_message = true;
                             }
 
-                            // Index 1 is the post-exit sync: the first finish belongs to the
-                            // pre-launch sync. Two starts with only one finish means the second
-                            // sync is still running.
-                            if (numberCloudSyncsFinished > 1)
+                            // Index 1 is the post-exit sync when the first finish belongs to the
+                            // pre-launch sync, else index 0. Fewer finishes means the second sync
+                            // is still running.
+                            if (numberCloudSyncsFinished > post_game_exit_finish_index)
                             {
                                 Log("Post game exit cloud sync finished at " +
-                                    matchesCloudSyncFinish[1].Groups[1].Value);
+                                    matchesCloudSyncFinish[post_game_exit_finish_index].Groups[1].Value);
                                 break;
                             }
                             else
@@ -300,7 +311,7 @@ namespace OriginGracefulExit
                 // not exist, and the next call retries the append.
                 if (!File.Exists(_logDir + "\\automated_exit.log"))
                 {
-                    File.Create(_logDir + "\\automated_exit.log");
+                    File.Create(_logDir + "\\automated_exit.log").Dispose();
                 }
             }
         }

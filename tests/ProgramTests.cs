@@ -169,6 +169,30 @@ namespace OriginGracefulExit.Tests
             Assert.Contains("Post game exit cloud sync finished at [2026-12-13 11:30:05.400]", messages);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ExitsWhenThePreLaunchSyncLoggedNoFinish(bool finishedBeforeTheProgram)
+        {
+            StartStandIn();
+            AppendClientLog("2026-12-13 10:00:01.100", SyncStarted);
+            AppendClientLog("2026-12-13 11:30:00.300", SyncStarted);
+            if (finishedBeforeTheProgram)
+            {
+                AppendClientLog("2026-12-13 11:30:05.400", SyncFinished);
+            }
+            StartProgram();
+            if (!finishedBeforeTheProgram)
+            {
+                Assert.True(Logged("Waiting for post game exit cloud sync to finish..."));
+                AppendClientLog("2026-12-13 11:30:05.400", SyncFinished);
+            }
+
+            string[] messages = AssertCompletedWithStandInGone();
+            Assert.Contains("Post game exit cloud sync finished at [2026-12-13 11:30:05.400]", messages);
+            Assert.DoesNotContain(messages, message => message.StartsWith("Pre game launch cloud sync finished"));
+        }
+
         [Fact]
         public void KillsTheClientWhenItsLogIsMissing()
         {
