@@ -295,11 +295,10 @@ namespace OriginGracefulExit
         /// </summary>
         public static void Log(string log_string)
         {
-            string _logDir = LogPath;
             try
             {
                 using (StreamWriter sw = new StreamWriter(
-                    new FileStream(_logDir + "\\automated_exit.log", 
+                    new FileStream(LogPath + "\\automated_exit.log", 
                         FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
                 {
                     sw.WriteLine(string.Format("{0} ({1}) - {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), log_string));
@@ -309,9 +308,9 @@ namespace OriginGracefulExit
             {
                 // On an IOException the message is dropped. The file is only created when it does
                 // not exist, and the next call retries the append.
-                if (!File.Exists(_logDir + "\\automated_exit.log"))
+                if (!File.Exists(LogPath + "\\automated_exit.log"))
                 {
-                    File.Create(_logDir + "\\automated_exit.log").Dispose();
+                    File.Create(LogPath + "\\automated_exit.log").Dispose();
                 }
             }
         }
