@@ -258,10 +258,10 @@ namespace OriginGracefulExit
                 {
                     regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 }
-                RegistryKey nDiagSubKey = regKey.OpenSubKey(@"SOFTWARE\NVIDIA Corporation\Global\Nimbus", false);
-                if (nDiagSubKey != null)
+                RegistryKey nimbusSubKey = regKey.OpenSubKey(@"SOFTWARE\NVIDIA Corporation\Global\Nimbus", false);
+                if (nimbusSubKey != null)
                 {
-                    _logPath = nDiagSubKey.GetValue("OnboardingLogPath");
+                    _logPath = nimbusSubKey.GetValue("OnboardingLogPath");
                 }
 
                 if (_logPath != null)
